@@ -1,0 +1,17 @@
+using System.Windows;
+using System.Windows.Controls;
+using CliverWinRoutines;
+using CliverWinRoutines.WinFormMessageBox;
+
+namespace IxveVik
+{
+	public partial class App : Application
+	{
+		protected override void OnStartup( StartupEventArgs e )
+		{
+			// Shared setup runs first, so Startup handlers and ProgressWindow see it done.
+			Program.Initialize();
+			base.OnStartup( e );
+		}
+	}
+}
