@@ -1,7 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using CliverWinRoutines;
-using CliverWinRoutines.WinFormMessageBox;
 
 namespace IxveVik
 {

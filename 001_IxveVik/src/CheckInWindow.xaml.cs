@@ -8,9 +8,9 @@ namespace IxveVik
     {
         /// <summary>
         /// Closing the window without a button, e.g. by the title-bar close, leaves
-        /// CONTINUE_EDITING.
+        /// CONTINUE.
         /// </summary>
-        public BriraVan.PlatformApi.Action Action { get; private set; } = BriraVan.PlatformApi.Action.CONTINUE_EDITING;
+        public BriraVan.PlatformApi.Action Action { get; private set; } = BriraVan.PlatformApi.Action.CONTINUE;
 
         public CheckInWindow(string documentName, BriraVan.PlatformApi.CheckInParameters checkInParameters)
         {
@@ -34,28 +34,28 @@ namespace IxveVik
 
         void checkInAndContinue(object sender, EventArgs e)
         {
-            Action = BriraVan.PlatformApi.Action.CHECK_IN_AND_CONTINUE_EDITING;
+            Action = BriraVan.PlatformApi.Action.CHECKIN;
             Close();
         }
 
         void continueEditing(object sender, EventArgs e)
         {
-            Action = BriraVan.PlatformApi.Action.CONTINUE_EDITING;
+            Action = BriraVan.PlatformApi.Action.CONTINUE;
             Close();
         }
 
         void checkInAndExit(object sender, EventArgs e)
         {
-            Action = BriraVan.PlatformApi.Action.CHECK_IN;
+            Action = BriraVan.PlatformApi.Action.CHECKIN_EXIT;
             Close();
         }
 
         void cancelCheckOutAndExit(object sender, EventArgs e)
         {
             // Aborting leaves Action unchanged and keeps the dialog open.
-            if (Program.PlatformApi.ShowMessage(true, BriraVan.PlatformApi.MessageType.NOTICE, "Exit without checking-in unsaved changes?", new string[] { "OK", "Cancel" }) != 0)
+            if (Program.PlatformApi.ShowMessage(true, BriraVan.PlatformApi.MessageType.EXCLAIM, "Exit without checking-in unsaved changes?", new string[] { "OK", "Cancel" }) != 0)
                 return;
-            Action = BriraVan.PlatformApi.Action.CANCEL_CHECK_OUT;
+            Action = BriraVan.PlatformApi.Action.CANCEL_EXIT;
             Close();
         }
     }

@@ -27,10 +27,10 @@ namespace IxveVik
             System.Drawing.Icon icon;
             switch (messageType)
             {
-                case MessageType.INFO:
+                case MessageType.INFORM:
                     icon = SystemIcons.Information;
                     break;
-                case MessageType.NOTICE:
+                case MessageType.EXCLAIM:
                     icon = SystemIcons.Exclamation;
                     break;
                 case MessageType.WARNING:
@@ -53,10 +53,10 @@ namespace IxveVik
             System.Drawing.Icon icon;
             switch (messageType)
             {
-                case MessageType.INFO:
+                case MessageType.INFORM:
                     icon = SystemIcons.Information;
                     break;
-                case MessageType.NOTICE:
+                case MessageType.EXCLAIM:
                     icon = SystemIcons.Exclamation;
                     break;
                 case MessageType.WARNING:
@@ -107,7 +107,7 @@ namespace IxveVik
                         return true;
                     // A non-zero result, or a null one when the dialog is dismissed, breaks out to
                     // use the default application.
-                    if (ShowMessage(true, MessageType.NOTICE, "Opening " + System.IO.Path.GetFileName(file) + "\r\n\r\n" + new Win32Exception(hr).Message, new string[] { "Choose application", "Use default application" }, 0) != 0)
+                    if (ShowMessage(true, MessageType.EXCLAIM, "Opening " + System.IO.Path.GetFileName(file) + "\r\n\r\n" + new Win32Exception(hr).Message, new string[] { "Choose application", "Use default application" }, 0) != 0)
                         break;
                 }
             {
@@ -133,7 +133,7 @@ namespace IxveVik
                     for (;;)
                     {
                         BriraVan.Log.Write(e);
-                        if (ShowMessage(true, MessageType.NOTICE, "Opening " + System.IO.Path.GetFileName(file) + "\r\n\r\n" + e.Message, new string[] { "Choose application", "Exit" }, 0) != 0)
+                        if (ShowMessage(true, MessageType.EXCLAIM, "Opening " + System.IO.Path.GetFileName(file) + "\r\n\r\n" + e.Message, new string[] { "Choose application", "Exit" }, 0) != 0)
                             return false;
                         Cliver.WinApi.Shell32.tagOPENASINFO oi = new Cliver.WinApi.Shell32.tagOPENASINFO();
                         oi.cszFile = file;

@@ -31,7 +31,7 @@ namespace IxveVik
             // on to process them.
             if (ClientProcessApi.Send2ServerProcess(ServerProcessApi.MessageTypes.COMMAND, parameters))
             {
-                BriraVan.Log.Write(BriraVan.PlatformApi.MessageType.INFO, "Passing to the other process and exiting...");
+                BriraVan.Log.Write(BriraVan.PlatformApi.MessageType.INFORM, "Passing to the other process and exiting...");
                 Environment.Exit(0);
             }
             BriraVan.Program.Begin(parameters);
@@ -39,7 +39,7 @@ namespace IxveVik
 
         public static void Exit()
         {
-            BriraVan.Log.Write(BriraVan.PlatformApi.MessageType.INFO, "Exit.");
+            BriraVan.Log.Write(BriraVan.PlatformApi.MessageType.INFORM, "Exit.");
             Environment.Exit(0);
         }
     }

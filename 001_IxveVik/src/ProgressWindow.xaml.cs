@@ -33,7 +33,7 @@ namespace IxveVik
                 if (exitClicked)
                     return;
                 // Button index 0 is "Exit"; the default button is 1, "Cancel".
-                if (Program.PlatformApi.ShowMessage(false, PlatformApi.MessageType.NOTICE, "The application will exit immediately so that uncompleted actions, if any, will be terminated.", new string[] { "Exit", "Cancel" }, 1) == 0)
+                if (Program.PlatformApi.ShowMessage(false, PlatformApi.MessageType.EXCLAIM, "The application will exit immediately so that uncompleted actions, if any, will be terminated.", new string[] { "Exit", "Cancel" }, 1) == 0)
                     Program.PlatformApi.Exit("Terminating by user demand.", true);
                 else
                     e.Cancel = true;
@@ -75,7 +75,7 @@ namespace IxveVik
         }
 
         /// <summary>
-        /// A negative progress hides the bar; otherwise the value is shown on the 0–100 scale set
+        /// A negative progress hides the bar; otherwise the fraction is shown on the 0–100 scale set
         /// in XAML.
         /// </summary>
         static internal void Show(Document document, double progress)
@@ -87,7 +87,7 @@ namespace IxveVik
                 else
                 {
                     This.progress.Visibility = Visibility.Visible;
-                    This.progress.Value = progress;
+                    This.progress.Value = progress * 100;
                 }
             });
         }
@@ -99,7 +99,7 @@ namespace IxveVik
             // window.
             exitClicked = true;
             exit.Content = "Exiting...";
-            Log.Write(PlatformApi.MessageType.INFO, "Exiting by user request.");
+            Log.Write(PlatformApi.MessageType.INFORM, "Exiting by user request.");
             EditHandler.BeginExit(true);
         }
 

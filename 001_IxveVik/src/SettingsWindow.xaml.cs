@@ -41,8 +41,8 @@ namespace IxveVik
         void ok_Click(object sender, EventArgs e)
         {
             try {
-                // updateInfoUrl is only displayed; its edited text is never written back.
                 Settings.General.CheckForUpdates = checkForUpdates.IsChecked == true;
+                Settings.General.UpdateInfoUrl = updateInfoUrl.Text;
                 Settings.General.LetChooseEditor = letChooseEditor.IsChecked == true;
                 Settings.General.Save();
                 Close();

@@ -191,8 +191,10 @@ namespace BriraVan
                     using (var rs = r.GetResponseStream())
                     {
                         // Sets a per-read timeout so a stalled body fails instead of hanging. The
-                        // value is in milliseconds, like the request timeouts.
-                        rs.ReadTimeout = Settings.General.WebTimeoutInSec * 1000;
+                        // value is in milliseconds, like the request timeouts. A stream that takes
+                        // no timeout (as on .NET Core) relies on ReadWriteTimeout.
+                        if (rs.CanTimeout)
+                            rs.ReadTimeout = Settings.General.WebTimeoutInSec * 1000;
                         // FileMode.Create truncates any existing local copy.
                         using (FileStream fs = new FileStream(file, FileMode.Create))
                         {
@@ -251,7 +253,8 @@ namespace BriraVan
                     request.ContentLength = fs.Length;
                     using (Stream rs = request.GetRequestStream())
                     {
-                        rs.WriteTimeout = Settings.General.WebTimeoutInSec * 1000;
+                        if (rs.CanTimeout)
+                            rs.WriteTimeout = Settings.General.WebTimeoutInSec * 1000;
                         byte[] buffer = new byte[1024];
                         double length = 0;
                         while (true)

@@ -84,7 +84,8 @@ namespace BriraVan
 
         /// <summary>
         /// A new action is refused while the previous one still runs. The thread is a background
-        /// one so it does not keep the process alive, and STA so it can host UI dialogs.
+        /// one so it does not keep the process alive, and STA, where the platform has apartments,
+        /// so it can host UI dialogs.
         /// </summary>
         public static void Begin(string parameters)
         {
@@ -146,7 +147,7 @@ namespace BriraVan
             }
             ));
             t.IsBackground = true;
-            t.SetApartmentState(ApartmentState.STA);
+            t.TrySetApartmentState(ApartmentState.STA);
             t.Start();
         }
     }

@@ -1,4 +1,3 @@
-using CliverRoutines;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Diagnostics;
