@@ -123,7 +123,8 @@ namespace BriraVan.Tests
 
             // Windows runs a downloaded setup as it is; here the script is made executable once it has arrived.
             WaitFor(() => Platform.HasDialog(PlatformApi.MessageType.INFORM, "has been downloaded"));
-            File.SetUnixFileMode(SetupFile, (UnixFileMode)Convert.ToInt32("755", 8));
+            if (!OperatingSystem.IsWindows())
+                File.SetUnixFileMode(SetupFile, (UnixFileMode)Convert.ToInt32("755", 8));
         }
 
         public static string SetupFile => Platform.TemporaryFileDirectory + "/setup/setup.sh";
