@@ -192,7 +192,7 @@ namespace BriraVan
                     {
                         // Sets a per-read timeout so a stalled body fails instead of hanging. The
                         // value is in milliseconds, like the request timeouts. A stream that takes
-                        // no timeout (as on .NET Core) relies on ReadWriteTimeout.
+                        // no timeout (as on .NET Core) is left to the request's timeouts.
                         if (rs.CanTimeout)
                             rs.ReadTimeout = Settings.General.WebTimeoutInSec * 1000;
                         // FileMode.Create truncates any existing local copy.

@@ -33,7 +33,7 @@ namespace Cliver
     public abstract class Settings : Serializable
     {
         /// <summary>
-        /// Marks a settings field that Config.Reload must fill.
+        /// Marks a settings field that the program needs at start; Config.Reload fills every settings field.
         /// </summary>
         [AttributeUsage(AttributeTargets.Field)]
         public class ObligatoryAttribute : Attribute
