@@ -74,13 +74,13 @@ namespace IxveVik
 
         static bool send_command(IntPtr hWnd, string command)
         {
-            byte[] sarr = System.Text.Encoding.Default.GetBytes(command);
+            byte[] sarr = System.Text.Encoding.Unicode.GetBytes(command + "\0");
             User32.COPYDATASTRUCT cds = new User32.COPYDATASTRUCT();
             cds.dwData = IntPtr.Zero;
             cds.lpData = command;
-            // cbData counts two bytes per byte of the Default encoding, which covers the UTF-16
-            // string marshalled into lpData when each character encodes to one byte.
-            cds.cbData = (int)(sarr.Length * 2);
+            // cbData is the size of the UTF-16 string marshalled into lpData, with its terminating
+            // null.
+            cds.cbData = sarr.Length;
             IntPtr lptr = IntPtr.Zero;
             // The server's hook always returns zero, so any window that handles the message counts
             // as sent.

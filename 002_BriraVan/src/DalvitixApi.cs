@@ -209,9 +209,9 @@ namespace BriraVan
                                 fs.Write(buffer, 0, n);
                                 fs.Flush();
                                 // Progress is a fraction of Content-Length. If the server sends no
-                                // length, ContentLength is -1 and the reported values are
-                                // negative.
-                                onProgress((double)length / r.ContentLength);
+                                // length, ContentLength is -1 and no progress is reported.
+                                if (r.ContentLength > 0)
+                                    onProgress((double)length / r.ContentLength);
                             }
                         }
                     }
@@ -229,19 +229,20 @@ namespace BriraVan
             lock (this)
             {
                 FileStream fileStream = null;
-                // Tries to open the file up to three times, one second apart, in case an editor
-                // still holds it. If every attempt fails, fileStream stays null and reading
-                // fs.Length throws.
+                // Tries to open the file for reading up to three times, one second apart, in case
+                // an editor still holds it. If every attempt fails, the last error is thrown.
                 for (int i = 0; i < 3; i++)
                 {
                     try
                     {
-                        fileStream = new FileStream(file, FileMode.Open);
+                        fileStream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                         break;
                     }
                     catch (Exception e)
                     {
                         Log.Write(e);
+                        if (i >= 2)
+                            throw;
                         Thread.Sleep(1000);
                     }
                 }

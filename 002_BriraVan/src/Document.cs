@@ -143,13 +143,12 @@ namespace BriraVan
                     EditHandler.BeginExit(true);
                     break;
                 default:
-                    // The timestamp suffix keeps successive uploads apart. "hh" is a 12-hour
-                    // clock, so times 12 hours apart give the same suffix.
-                    string suffix = "_" + DateTime.Now.ToString("yy-MM-dd-hh-mm-ss");
+                    // The timestamp suffix keeps successive uploads apart.
+                    string suffix = "_" + DateTime.Now.ToString("yy-MM-dd-HH-mm-ss");
                     // Captures the base name and the last extension: "C:\t\5_rep.docx" gives
-                    // "5_rep" and ".docx".
+                    // "5_rep" and ".docx". A name without an extension takes the suffix at its end.
                     var m = System.Text.RegularExpressions.Regex.Match(File, @".*[\/\\](.*)(\.[^\\\/]*)$", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Singleline);
-                    checkInParameters.InstanceFile = EditHandler.UploadingDirectory + System.IO.Path.DirectorySeparatorChar + (m.Success ? m.Groups[1].Value + suffix + m.Groups[2].Value : this.File + suffix);
+                    checkInParameters.InstanceFile = EditHandler.UploadingDirectory + System.IO.Path.DirectorySeparatorChar + (m.Success ? m.Groups[1].Value + suffix + m.Groups[2].Value : System.IO.Path.GetFileName(this.File) + suffix);
                     if (System.IO.File.Exists(checkInParameters.InstanceFile))
                         System.IO.File.Delete(checkInParameters.InstanceFile);
                     // Copies under a lock on the path string. Copying lets the editor keep the

@@ -70,6 +70,9 @@ namespace BriraVan
 								}
 								else return;
 								var newerSetupUrl = (string)jo["setupUrl"];
+								// The setup is taken only from the update server that UpdateInfoUrl names.
+								if(Uri.Compare(new Uri(newerSetupUrl), new Uri(Settings.General.UpdateInfoUrl), UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) != 0)
+									throw new Exception("The setup url is not on the update server: " + newerSetupUrl);
 								var saveToFolder = pa.TemporaryFileDirectory + Path.DirectorySeparatorChar + "setup";
 								if(!Directory.Exists(saveToFolder)) Directory.CreateDirectory(saveToFolder);
 								newerAppSetupFile = saveToFolder + Path.DirectorySeparatorChar + Path.GetFileName(newerSetupUrl); 

@@ -68,6 +68,13 @@ namespace BriraVan.Tests
             Assert.False(state.LastIsDraft);
             Assert.Null(state.CheckedOutTo);
             Assert.False(File.Exists(local));
+
+            NewProcess();
+            Begin(AddDocument("6", "notes", "n1"));
+            exits = p.Exits;
+            File.WriteAllText(p.TemporaryFileDirectory + "/6_notes", "n2");
+            WaitFor(() => p.Exits > exits);
+            Assert.Equal("n2", File.ReadAllText(Documents + "/6_notes"));
         }
 
         [Fact]
