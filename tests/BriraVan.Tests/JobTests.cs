@@ -72,6 +72,7 @@ namespace BriraVan.Tests
             NewProcess();
             Begin(AddDocument("6", "notes", "n1"));
             exits = p.Exits;
+            p.CheckIn = x => x.Action = Action.CHECKIN_EXIT;
             File.WriteAllText(p.TemporaryFileDirectory + "/6_notes", "n2");
             WaitFor(() => p.Exits > exits);
             Assert.Equal("n2", File.ReadAllText(Documents + "/6_notes"));
