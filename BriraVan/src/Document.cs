@@ -34,7 +34,7 @@ namespace BriraVan
         /// <summary>
         /// True only when a local path has been assigned and that file exists on disk.
         /// </summary>
-        public bool CreatedLoaclly
+        public bool CreatedLocally
         {
             get
             {

@@ -437,12 +437,12 @@ namespace BriraVan
                         // checked in while a local copy exists.
                         if (Document.CheckedOutForUser)
                         {
-                            if (Document.CreatedLoaclly)
+                            if (Document.CreatedLocally)
                                 Program.PlatformApi.ShowOkMessage(true, MessageType.INFORM, "Further changes at the document will not be monitored.\r\nThe document remains checked-out and its local copy is kept.");
                             else
                                 Program.PlatformApi.ShowOkMessage(true, MessageType.INFORM, "Further changes at the document will not be monitored.\r\nThe document remains checked-out.");
                         }
-                        else if (Document.CreatedLoaclly)
+                        else if (Document.CreatedLocally)
                             Program.PlatformApi.ShowOkMessage(true, MessageType.INFORM, "Further changes at the document will not be monitored.\r\nThe document has been checked-in.");
                     }
                 }
@@ -452,12 +452,12 @@ namespace BriraVan
 
                     if (Document.CheckedOutForUser)
                     {
-                        if (Document.CreatedLoaclly)
+                        if (Document.CreatedLocally)
                             Program.PlatformApi.ShowOkMessage(true, MessageType.INFORM, "Further changes at the document will not be monitored.\r\nThe document remains checked-out and its local copy is kept.");
                         else
                             Program.PlatformApi.ShowOkMessage(true, MessageType.INFORM, "Further changes at the document will not be monitored.\r\nThe document remains checked-out.");
                     }
-                    else if (Document.CreatedLoaclly)
+                    else if (Document.CreatedLocally)
                         Program.PlatformApi.ShowOkMessage(true, MessageType.INFORM, "Further changes at the document will not be monitored.\r\nThe document has been checked-in.");
                 }
             }
