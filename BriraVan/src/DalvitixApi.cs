@@ -160,7 +160,7 @@ namespace BriraVan
                         return null;
                     using (var rs = r.GetResponseStream())
                     using (var sr = new StreamReader(rs))
-                        return new DocumentInfo(this.pa, JObject.Parse((string)sr.ReadToEnd()));
+                        return new DocumentInfo(this.pa, JObject.Parse(sr.ReadToEnd()));
                 }
             }
         }
@@ -211,7 +211,7 @@ namespace BriraVan
                                 // Progress is a fraction of Content-Length. If the server sends no
                                 // length, ContentLength is -1 and no progress is reported.
                                 if (r.ContentLength > 0)
-                                    onProgress((double)length / r.ContentLength);
+                                    onProgress(length / r.ContentLength);
                             }
                         }
                     }
@@ -267,7 +267,7 @@ namespace BriraVan
                             rs.Write(buffer, 0, n);
                             rs.Flush();
 
-                            onProgress((double)length / request.ContentLength);
+                            onProgress(length / request.ContentLength);
                         }
                     }
                     // The request is sent and the status is read only after the request stream is
@@ -283,7 +283,7 @@ namespace BriraVan
                         using (var rs = r.GetResponseStream())
                         using (var sr = new StreamReader(rs))
                         {
-                            JObject o = JObject.Parse((string)sr.ReadToEnd());
+                            JObject o = JObject.Parse(sr.ReadToEnd());
                             // The key names the uploaded file in the dropbox. CheckIn uses it to
                             // attach the file to the document.
                             fileKey = (string)o["file_key"];

@@ -81,10 +81,9 @@ namespace IxveVik
             // cbData is the size of the UTF-16 string marshalled into lpData, with its terminating
             // null.
             cds.cbData = sarr.Length;
-            IntPtr lptr = IntPtr.Zero;
             // The server's hook always returns zero, so any window that handles the message counts
             // as sent.
-            return User32.SendMessage(hWnd, User32.WM_COPYDATA, lptr, ref cds) == 0;
+            return User32.SendMessage(hWnd, User32.WM_COPYDATA, IntPtr.Zero, ref cds) == 0;
         }
     }
 }
