@@ -19,7 +19,7 @@ namespace BriraVan
 		{
 			if(updatingThread == null) return;
 
-			var sizeCheckTime = DateTime.Now;
+			var nextWarningTime = DateTime.Now;
 			if(waitIfDownloading && updatingThread.IsAlive && newerAppSetupFile != null)
 			{
 				var ans = Program.PlatformApi.ShowMessage(true, PlatformApi.MessageType.QUESTION, "A newer application setup is being downloaded.\r\nWait?", new string[] { "Wait until completed", "Exit right now" }, 0);
@@ -30,10 +30,10 @@ namespace BriraVan
 				}
 				while(updatingThread != null && updatingThread.IsAlive)
 				{
-					if(DateTime.Now >= sizeCheckTime)
+					if(DateTime.Now >= nextWarningTime)
 					{
 						Log.Write(PlatformApi.MessageType.WARNING, "Delaying to exit because Updater is busy!");
-						sizeCheckTime = DateTime.Now.AddMinutes(1);
+						nextWarningTime = DateTime.Now.AddMinutes(1);
 					}
 					Thread.Sleep(1000);
 				}

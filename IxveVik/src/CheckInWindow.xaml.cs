@@ -23,7 +23,7 @@ namespace IxveVik
         }
 
         /// <summary>
-        /// Copies the dialog state back into the caller's struct; call it after the dialog closes.
+        /// Copies the dialog state back into the caller's parameters; call it after the dialog closes.
         /// </summary>
         public void Get(ref BriraVan.PlatformApi.CheckInParameters checkInParameters)
         {

@@ -87,7 +87,7 @@ namespace IxveVik
                 else
                 {
                     This.progress.Visibility = Visibility.Visible;
-                    This.progress.Value = progress * 100;
+                    This.progress.Value = progress * This.progress.Maximum;
                 }
             });
         }
